@@ -262,7 +262,6 @@ namespace KeyShotSwAddIn
             meterScale = 1.0f;
             currentStudy = null;
             fps = 30.0;
-            interpolate = true;
             prevTime = 0.0;
             outputAnimations = false;
         }

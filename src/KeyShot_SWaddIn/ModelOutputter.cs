@@ -611,7 +611,7 @@ namespace KeyShotSwAddIn
                 {
                     foreach (var option in (swBodyInfo_e[])info)
                     {
-                        if (option == swBodyInfo_e.swNormalBody_e)
+                        if (option != swBodyInfo_e.swNormalBody_e)
                         {
                             foundExtPart = true;
                             break;

@@ -1,0 +1,63 @@
+using System;
+using System.IO;
+using System.Linq;
+using Example;
+using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
+using SolidWorks.Interop.swmotionstudy;
+using Xunit;
+
+namespace KeyShotSwAddIn.Tests
+{
+    // The add-in's commands as a user picks them in SOLIDWORKS, each on the example's assembly or a model of its own
+    public class CommandTests
+    {
+        private static Component2 Component(AssemblyDoc assembly, int index)
+        {
+            return (Component2)assembly.GetComponents(true)[index];
+        }
+
+        private static int Count(System.Collections.Generic.List<string> lines, string start)
+        {
+            return lines.Count(l => l.StartsWith(start));
+        }
+
+        [Fact]
+        public void RenderSendsGroupsTransformsObjectsMaterialsAndInstances()
+        {
+            using (var host = new Host(Program.BuildAssembly()))
+            {
+                var lines = host.Run("Render");
+
+                Assert.Equal("connect \"\" 1 1000 0 \"\" 1652758611 2024", lines[1]);
+                Assert.Equal("beginGroup \"Assem1\"", lines[2]);
+                Assert.Equal(new[] { "beginTriangleObject \"Bracket\"", "beginTriangleObject \"Plate\"" },
+                    lines.Where(l => l.StartsWith("beginTriangleObject")));
+                Assert.Contains("addVertex 20 10 0", lines);
+                Assert.Contains("addVertex 100 50 0", lines);
+                Assert.Equal(4, Count(lines, "addTriangle"));
+                Assert.Contains("setGeneric 0 \"color:128:128:128\" \"\" 1 \"\" 0.501961 0.501961 0.501961", lines);
+                Assert.Contains("setGeneric 1 \"red plastic:255:0:0\" \"\" 1 \"\" 1 0 0", lines);
+                // both brackets are instances of the one object, each in its group with its placement in mm
+                int second = lines.IndexOf("transform 6.12323e-17 1 0 0 -1 6.12323e-17 0 0 0 0 1 0 50 0 0 1");
+                Assert.Equal("beginGroup \"Bracket\"", lines[second - 1]);
+                Assert.Equal(new[] { "setInstanceId 1", "setInstanceId 1", "setInstanceId 2" },
+                    lines.Where(l => l.StartsWith("setInstanceId")));
+                Assert.Equal("disconnect", lines.Last());
+            }
+        }
+
+        [Fact]
+        public void RenderWithoutKeyShotShowsTheConnectionErrorAndSendsNothing()
+        {
+            using (var host = new Host(Program.BuildAssembly()))
+            {
+                Environment.SetEnvironmentVariable("KEYSHOT_SCENE", null);
+                host.Run("Render", "OK");
+
+                Assert.StartsWith("An error occured during connection to KeyShot: \nKeyShot could not be found", host.Messages.Single());
+                Assert.False(File.Exists(host.ScenePath));
+            }
+        }
+    }
+}
