@@ -41,9 +41,42 @@ namespace KeyShotSwAddIn.Tests
                 // both brackets are instances of the one object, each in its group with its placement in mm
                 int second = lines.IndexOf("transform 6.12323e-17 1 0 0 -1 6.12323e-17 0 0 0 0 1 0 50 0 0 1");
                 Assert.Equal("beginGroup \"Bracket\"", lines[second - 1]);
-                Assert.Equal(new[] { "setInstanceId 1", "setInstanceId 1", "setInstanceId 2" },
-                    lines.Where(l => l.StartsWith("setInstanceId")));
+                var ids = lines.Where(l => l.StartsWith("endTriangleObject")).Select(l => l.Split(' ')[1]).ToList();
+                Assert.Equal(new[] { ids[0], ids[0], ids[1] },
+                    lines.Where(l => l.StartsWith("setInstanceId")).Select(l => l.Split(' ')[1]));
                 Assert.Equal("disconnect", lines.Last());
+            }
+        }
+
+        [Fact]
+        public void UpdateSendsOnlyWhatChangedOrIsSelected()
+        {
+            AssemblyDoc assembly = Program.BuildAssembly();
+            using (var host = new Host(assembly))
+            {
+                object info;
+                // KeyShot has no such model yet: all of it is sent
+                var lines = host.Run("Update");
+                Assert.Contains("probeKeyShot \"Assem1\" 1 0", lines);
+                Assert.Equal(2, Count(lines, "beginTriangleObject"));
+
+                lines = host.Run("Update");
+                Assert.Contains("probeKeyShot \"Assem1\" 1 1", lines);
+                Assert.Equal("connect \"Assem1\" 1 1000 1 \"\" 1652758611 2024", lines[1]);
+                Assert.Equal(0, Count(lines, "beginTriangleObject"));
+
+                ((Body2)Component(assembly, 0).GetBodies3(-1, out info)[0]).UpdateStamp++;
+                Assert.Equal(new[] { "beginTriangleObject \"Bracket\"" }, host.Run("Update").Where(l => l.StartsWith("beginTriangleObject")));
+
+                ModelDoc2 plate = Component(assembly, 2).GetModelDoc2();
+                var face = ((Body2)Component(assembly, 2).GetBodies3(-1, out info)[0]).GetFaces()[0];
+                plate.AddRenderMaterial(new RenderMaterial("C:\\Materials\\blue.p2m", 0xFF0000), face);
+                lines = host.Run("Update");
+                Assert.Equal(new[] { "beginTriangleObject \"Plate\"" }, lines.Where(l => l.StartsWith("beginTriangleObject")));
+                Assert.Contains(lines, l => l.StartsWith("setGeneric") && l.EndsWith(" \"blue:0:0:255\" \"\" 1 \"\" 0 0 1"));
+
+                assembly.SelectionManager.Select(Component(assembly, 1));
+                Assert.Equal(new[] { "beginTriangleObject \"Bracket\"" }, host.Run("Update").Where(l => l.StartsWith("beginTriangleObject")));
             }
         }
 
