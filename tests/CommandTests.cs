@@ -81,6 +81,28 @@ namespace KeyShotSwAddIn.Tests
         }
 
         [Fact]
+        public void ExportWritesTheSceneToThePickedFileAndCancelWritesNothing()
+        {
+            using (var host = new Host(Program.BuildAssembly()))
+            {
+                string bip = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bip");
+                host.Run("Export", bip, "OK");
+
+                var scene = host.Lines(bip);
+                File.Delete(bip);
+                Assert.Equal(new[] { "Save As", "Successfully exported to \"" + bip + "\"" }, host.Messages);
+                Assert.Equal("openFile \"Assem1\" 1 1000 \"\" 1652758611", scene[0]);
+                Assert.Equal(2, Count(scene, "beginTriangleObject"));
+                Assert.Equal(3, Count(scene, "setInstanceId"));
+                Assert.Equal("closeFile", scene.Last());
+                Assert.DoesNotContain(host.Lines(), l => l.StartsWith("connect"));
+
+                Assert.DoesNotContain(host.Run("Export", "Cancel"), l => !l.StartsWith("probeKeyShot"));
+                Assert.False(File.Exists(bip));
+            }
+        }
+
+        [Fact]
         public void RenderWithoutKeyShotShowsTheConnectionErrorAndSendsNothing()
         {
             using (var host = new Host(Program.BuildAssembly()))
