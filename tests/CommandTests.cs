@@ -102,6 +102,41 @@ namespace KeyShotSwAddIn.Tests
             }
         }
 
+        // The example's assembly with an active motion study that turns the plate a quarter turn in 1 s, at 4 frames a second
+        private static AssemblyDoc AnimatedAssembly()
+        {
+            AssemblyDoc assembly = Program.BuildAssembly();
+            Component2 plate = Component(assembly, 2);
+            var study = new MotionStudy("Motion Study 1", 1, 1.0, 4.0) { IsActive = true };
+            study.AddMotion(t => plate.Transform = MathTransform.Placement(0, 0, -0.01, t * Math.PI / 2));
+            assembly.Extension.GetMotionStudyManager().AddStudy(study);
+            return assembly;
+        }
+
+        [Fact]
+        public void RenderAsksForTheMotionStudyAndSendsItsAnimationsOnYes()
+        {
+            using (var host = new Host(AnimatedAssembly()))
+            {
+                var lines = host.Run("Render", "Yes");
+
+                Assert.StartsWith("Output animations from Motion Study \"Motion Study 1\"?", host.Messages.Single());
+                int begin = lines.IndexOf("beginAnimation \"Assembly motion study\" 0 1 1");
+                Assert.Equal(1, Count(lines, "beginAnimation"));
+                // inside the plate's group, which is placed 10 mm down
+                Assert.Equal("transform 1 0 0 0 -0 1 0 0 0 0 1 0 0 0 -10 1", lines.Take(begin).Last(l => l.StartsWith("transform")));
+                Assert.Equal(new[] {
+                    "addFrame 0 1 0 0 0 0 1 0 0 0 0 1 0 0 0 0 1",
+                    "addFrame 250 0.92388 0.382683 0 0 -0.382683 0.92388 0 0 0 0 1 0 0 0 0 1",
+                    "addFrame 500 0.707107 0.707107 0 0 -0.707107 0.707107 0 0 0 0 1 0 0 0 0 1",
+                    "addFrame 750 0.382683 0.92388 0 0 -0.92388 0.382683 0 0 0 0 1 0 0 0 0 1",
+                    "setFolder \"Motion Study 1\"", "endAnimation", "endGroup" }, lines.Skip(begin + 1).Take(7));
+
+                Assert.DoesNotContain(host.Run("Render", "No"), l => l.StartsWith("beginAnimation"));
+                Assert.DoesNotContain(host.Run("Render", "Cancel"), l => l.StartsWith("connect"));
+            }
+        }
+
         [Fact]
         public void RenderWithoutKeyShotShowsTheConnectionErrorAndSendsNothing()
         {
