@@ -138,6 +138,27 @@ namespace KeyShotSwAddIn.Tests
         }
 
         [Fact]
+        public void RenderSendsTheCamerasAndTheActiveCamerasName()
+        {
+            AssemblyDoc assembly = Program.BuildAssembly();
+            double[] down = { 0, 0, -1 }, up = { 0, 1, 0 };
+            assembly.AddCamera("Camera1", new Camera(new[] { 0.1, 0.2, 0.3 }, down, up, true, 0.5));
+            assembly.AddCamera("Camera2", new Camera(new[] { 0, 0, 0.5 }, down, up, false, 0.3));
+            assembly.ActiveView.SetCameraByName("Camera2");
+            using (var host = new Host(assembly))
+            {
+                var lines = host.Run("Render");
+
+                Assert.Equal("connect \"\" 1 1000 0 \"Camera2\" 1652758611 2024", lines[1]);
+                // the orthographic camera stands back from the view, as SOLIDWORKS' position is on the model
+                Assert.Equal(new[] {
+                    "beginCamera \"Camera1\"", "setCamera 100 200 300 0 0 -1 0 1 0 0 28.65", "endCamera",
+                    "beginCamera \"Camera2\"", "setCamera -0 -0 165 0 0 -1 0 1 0 1 17.19", "endCamera" },
+                    lines.Skip(lines.IndexOf("beginCamera \"Camera1\"")).Take(6));
+            }
+        }
+
+        [Fact]
         public void RenderWithoutKeyShotShowsTheConnectionErrorAndSendsNothing()
         {
             using (var host = new Host(Program.BuildAssembly()))
