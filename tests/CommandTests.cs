@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Example;
@@ -17,7 +18,7 @@ namespace KeyShotSwAddIn.Tests
             return (Component2)assembly.GetComponents(true)[index];
         }
 
-        private static int Count(System.Collections.Generic.List<string> lines, string start)
+        private static int Count(List<string> lines, string start)
         {
             return lines.Count(l => l.StartsWith(start));
         }
@@ -155,6 +156,64 @@ namespace KeyShotSwAddIn.Tests
                     "beginCamera \"Camera1\"", "setCamera 100 200 300 0 0 -1 0 1 0 0 28.65", "endCamera",
                     "beginCamera \"Camera2\"", "setCamera -0 -0 165 0 0 -1 0 1 0 1 17.19", "endCamera" },
                     lines.Skip(lines.IndexOf("beginCamera \"Camera1\"")).Take(6));
+            }
+        }
+
+        // GetTrimCurves2's packed data of a 10 mm bilinear patch trimmed by one outer loop of four lines
+        private static double[] PatchData()
+        {
+            Func<int, int, double> pack = Face2.PackShorts;
+            var data = new List<double> { pack(1, 4), pack(4, 0) };
+            for (int i = 0; i < 4; i++)
+            {
+                data.AddRange(new[] { pack(2, 0), pack(2, 2) });
+            }
+            for (int i = 0; i < 4; i++)
+            {
+                data.AddRange(new double[] { 0, 0, 1, 1 });
+            }
+            double[] corners = { 0, 0, 1, 0, 1, 1, 0, 1 };
+            for (int i = 0; i < 8; i += 2)
+            {
+                data.AddRange(new[] { corners[i], corners[i + 1], corners[(i + 2) % 8], corners[(i + 3) % 8] });
+            }
+            data.AddRange(new[] { pack(3, 0), pack(2, 2), pack(2, 2), pack(0, 0), 0, 0, 1, 1, 0, 0, 1, 1 });
+            data.AddRange(new[] { 0, 0, 0, 0.01, 0, 0, 0, 0.01, 0, 0.01, 0.01, 0 });
+            return data.ToArray();
+        }
+
+        [Fact]
+        public void RenderSendsTheTrimmedNurbsSurfacesOfFacesUnlessIncludeNurbsIsOff()
+        {
+            Face2 face = Program.Rectangle(0.01f, 0.01f).AddNurbsSurface(PatchData());
+            var part = new ModelDoc2(swDocumentTypes_e.swDocPART, "C:\\Models\\Patch.SLDPRT", swLengthUnit_e.swMM);
+            part.AddBody(new Body2("Surface-Plane1", face));
+            part.AddRenderMaterial(new RenderMaterial("C:\\Materials\\green.p2m", 0x00FF00), face);
+            using (var host = new Host(part))
+            {
+                var lines = host.Run("Render");
+
+                var nurbs = lines.Skip(lines.IndexOf("beginNURBSObject \"Patch\"")).TakeWhile(l => !l.StartsWith("endNURBSObject")).ToList();
+                Assert.Equal(new[] { "beginNURBSObject \"Patch\"", "setKnotDomain 0 1 0 1", "setOrderUV 2 2",
+                    "addUKnot 0", "addUKnot 0", "addUKnot 1", "addUKnot 1", "addVKnot 0", "addVKnot 0", "addVKnot 1", "addVKnot 1",
+                    "addControlPoint 0 0 0 1", "addControlPoint 10 0 0 1", "addControlPoint 0 10 0 1", "addControlPoint 10 10 0 1",
+                    "beginTrim", "addTrimCurve 4 1", "addTrimNumKnots 4", "setTrimOrder 2",
+                    "addTrimKnot 0", "addTrimKnot 0", "addTrimKnot 1", "addTrimKnot 1", "setTrimDomain 0 1" }, nurbs.Take(24));
+                Assert.Equal(new[] { "0 0", "1 0", "1 0", "1 1", "1 1", "0 1", "0 1", "0 0" },
+                    nurbs.Where(l => l.StartsWith("addTrimControlPoint")).Select(l => l.Substring(20, 3)));
+                string green = lines.Single(l => l.Contains(" \"green:0:255:0\" ")).Split(' ')[1];
+                Assert.Equal(new[] { "endTrim", "setMaterial " + green }, nurbs.Skip(nurbs.Count - 2));
+                Assert.Equal(1, Count(lines, "beginNURBSObject"));
+
+                // a face of two surfaces hands out the second when asked again
+                face.AddNurbsSurface(PatchData());
+                Assert.Equal(2, Count(host.Run("Render"), "beginNURBSObject"));
+            }
+            using (var host = new Host(part, "IncludeNurbs", 0))
+            {
+                var lines = host.Run("Render");
+                Assert.Equal(1, Count(lines, "beginTriangleObject"));
+                Assert.Equal(0, Count(lines, "beginNURBSObject"));
             }
         }
 
