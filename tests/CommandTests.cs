@@ -218,6 +218,46 @@ namespace KeyShotSwAddIn.Tests
         }
 
         [Fact]
+        public void RenderAsksToResolveLightweightComponentsOrResolvesThemWhenSetTo()
+        {
+            AssemblyDoc assembly = Program.BuildAssembly();
+            Component2 plate = Component(assembly, 2);
+            plate.Suppression = swComponentSuppressionState_e.swComponentLightweight;
+            using (var host = new Host(assembly))
+            {
+                Assert.DoesNotContain(host.Run("Render", "Cancel"), l => l.StartsWith("connect"));
+                Assert.StartsWith("Lightweight Components detected.", host.Messages.Single());
+
+                var lines = host.Run("Render", "No");
+                Assert.Equal(swComponentSuppressionState_e.swComponentLightweight, plate.Suppression);
+                Assert.Equal(new[] { "beginTriangleObject \"Bracket\"" }, lines.Where(l => l.StartsWith("beginTriangleObject")));
+
+                Assert.Contains("beginTriangleObject \"Plate\"", host.Run("Render", "Yes"));
+                Assert.Equal(swComponentSuppressionState_e.swComponentFullyResolved, plate.Suppression);
+            }
+            plate.Suppression = swComponentSuppressionState_e.swComponentFullyLightweight;
+            using (var host = new Host(assembly, "ResolveLightWeights", 1))
+            {
+                Assert.Contains("beginTriangleObject \"Plate\"", host.Run("Render"));
+                Assert.Empty(host.Messages);
+            }
+        }
+
+        [Fact]
+        public void SettingsFromTheRegistryTakeEffect()
+        {
+            using (var host = new Host(AnimatedAssembly(), "SeparateMaterials", 1, "Upaxis", 2, "interpolate", 0))
+            {
+                var lines = host.Run("Render", "Yes");
+
+                Assert.Equal("connect \"\" 2 1000 0 \"\" 1652758611 2024", lines[1]);
+                Assert.Contains(lines, l => l.StartsWith("setGeneric") && l.Contains(" \"Plate:red plastic:255:0:0\" "));
+                Assert.Contains(lines, l => l.StartsWith("setGeneric") && l.Contains(" \"Bracket:color:128:128:128\" "));
+                Assert.Contains("beginAnimation \"Assembly motion study\" 0 1 0", lines);
+            }
+        }
+
+        [Fact]
         public void RenderWithoutKeyShotShowsTheConnectionErrorAndSendsNothing()
         {
             using (var host = new Host(Program.BuildAssembly()))
