@@ -32,6 +32,8 @@ namespace KeyShotSwAddIn.Tests
 
                 Assert.Equal("connect \"\" 1 1000 0 \"\" 1652758611 2024", lines[1]);
                 Assert.Equal("beginGroup \"Assem1\"", lines[2]);
+                Assert.Equal(new[] { "Bracket-1\" 0", "Bracket-2\" 0.266667", "Plate-1\" 0.533333" },
+                    lines.Where(l => l.StartsWith("setProgress")).Take(3).Select(l => l.Substring(13)));
                 Assert.Equal(new[] { "beginTriangleObject \"Bracket\"", "beginTriangleObject \"Plate\"" },
                     lines.Where(l => l.StartsWith("beginTriangleObject")));
                 Assert.Contains("addVertex 20 10 0", lines);
