@@ -718,14 +718,9 @@ namespace SolidWorks.Interop.sldworks
     {
         private readonly List<Component2> selection = new List<Component2>();
 
-        // host's side: the user selects a component, or clears the selection with null
+        // host's side: the user selects a component
         public void Select(Component2 component)
         {
-            if (component == null)
-            {
-                selection.Clear();
-                return;
-            }
             selection.Add(component);
         }
 
