@@ -67,6 +67,7 @@ namespace KeyShotSwAddIn.Tests
                 Assert.Contains("probeKeyShot \"Assem1\" 1 1", lines);
                 Assert.Equal("connect \"Assem1\" 1 1000 1 \"\" 1652758611 2024", lines[1]);
                 Assert.Equal(0, Count(lines, "beginTriangleObject"));
+                Assert.Equal("0", lines.First(l => l.StartsWith("setProgress")).Split(' ').Last());
 
                 ((Body2)Component(assembly, 0).GetBodies3(-1, out info)[0]).UpdateStamp++;
                 Assert.Equal(new[] { "beginTriangleObject \"Bracket\"" }, host.Run("Update").Where(l => l.StartsWith("beginTriangleObject")));

@@ -937,6 +937,7 @@ namespace KeyShotSwAddIn
                 }
             }
             this.AnimationCollector.reset();
+            this.totalProgress = 0.0f;
             this.meterScale = this.GetMeterScale(doc);
             this.AnimationCollector.setMeterScale(this.meterScale);
 
