@@ -49,6 +49,16 @@ namespace KeyShotSwAddIn.Tests
                     lines.Where(l => l.StartsWith("setInstanceId")).Select(l => l.Split(' ')[1]));
                 Assert.Equal("disconnect", lines.Last());
             }
+
+            // a part in microinches: an inch square is sent as a million microinches
+            var part = new ModelDoc2(swDocumentTypes_e.swDocPART, "C:\\Models\\Shim.SLDPRT", swLengthUnit_e.swUIN);
+            part.AddBody(new Body2("Boss-Extrude1", Program.Rectangle(0.0254f, 0.0254f)));
+            using (var host = new Host(part))
+            {
+                var lines = host.Run("Render");
+                Assert.Equal("connect \"\" 1 3.93701e+07 0 \"\" 1652758611 2024", lines[1]);
+                Assert.Contains("addVertex 1e+06 1e+06 0", lines);
+            }
         }
 
         [Fact]

@@ -834,7 +834,7 @@ namespace KeyShotSwAddIn
                         factor = 1000000000f;  //nanometer to meter
                         break;
                     case swLengthUnit_e.swUIN:
-                        factor = 0.0f;
+                        factor = 39370078.7f;  //microinches to meter
                         break;
                 }
             }
@@ -1043,6 +1043,9 @@ namespace KeyShotSwAddIn
             int docType = doc.GetType();
             if (docType == (int)swDocumentTypes_e.swDocDRAWING)
             {
+                SceneApiWrapper.endGroup();
+                if (this.Export) SceneApiWrapper.closeFile(); else SceneApiWrapper.disconnect();
+                SceneApiWrapper.connected = false;
                 return;
             }
             else if (docType == (int)swDocumentTypes_e.swDocPART)
