@@ -924,12 +924,12 @@ namespace KeyShotSwAddIn
                             + "Automatic resolving can be enabled in the KeyShot plugin settings.\n\n"
                             + "Export with fully resolved components?", "KeyShot Add-in",
                             MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
-                        if (answer == System.Windows.Forms.DialogResult.Yes)
+                        if (answer == DialogResult.Yes)
                         {
                             this.ResolveLightWeights = true;
                             assmDoc.ResolveAllLightWeightComponents(false);
                         }
-                        if (answer == System.Windows.Forms.DialogResult.Cancel)
+                        if (answer == DialogResult.Cancel)
                         {
                             return;
                         }
@@ -1191,26 +1191,26 @@ namespace KeyShotSwAddIn
                 Dictionary<int, RenderMaterial> featMats, Dictionary<String, RenderMaterial> bodyMats, 
                 Component2 comp, ModelOutputter modelOutputter)
             {
-                if (!ModelOutputter.UpdateData.updateMap.ContainsKey(comp.Name2))
+                if (!updateMap.ContainsKey(comp.Name2))
                 {
-                    ModelOutputter.UpdateData.newUpdateValues[comp.Name2] = new UpdateValue(includeNurbs,
+                    newUpdateValues[comp.Name2] = new UpdateValue(includeNurbs,
                         asmMat, modelDocMat, faceMats, featMats, bodyMats, comp, modelOutputter);
-                    ModelOutputter.UpdateData.updateMap[comp.Name2] = 
-                        !ModelOutputter.UpdateData.prevUpdateValues.ContainsKey(comp.Name2) ||
-                        ModelOutputter.UpdateData.prevUpdateValues[comp.Name2].IsUpdated(
-                            ModelOutputter.UpdateData.newUpdateValues[comp.Name2]);
+                    updateMap[comp.Name2] = 
+                        !prevUpdateValues.ContainsKey(comp.Name2) ||
+                        prevUpdateValues[comp.Name2].IsUpdated(
+                            newUpdateValues[comp.Name2]);
                 }
-                return ModelOutputter.UpdateData.updateMap[comp.Name2];
+                return updateMap[comp.Name2];
             }
             public static void Clear()
             {
-                ModelOutputter.UpdateData.updateMap.Clear();
-                ModelOutputter.UpdateData.prevUpdateValues.Clear();
-                foreach (var pair in ModelOutputter.UpdateData.newUpdateValues)
+                updateMap.Clear();
+                prevUpdateValues.Clear();
+                foreach (var pair in newUpdateValues)
                 {
-                    ModelOutputter.UpdateData.prevUpdateValues.Add(pair.Key, pair.Value);
+                    prevUpdateValues.Add(pair.Key, pair.Value);
                 }
-                ModelOutputter.UpdateData.newUpdateValues.Clear();
+                newUpdateValues.Clear();
             }
         }
     }

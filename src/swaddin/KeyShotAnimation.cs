@@ -31,7 +31,7 @@ namespace KeyShotSwAddIn
             startTime = 0;
             duration = (float)motionStudy.GetDuration();
             double spf = (1 / fps);
-            int capacity = (int)System.Math.Ceiling(duration / spf);
+            int capacity = (int)Math.Ceiling(duration / spf);
             frames = new List<Tuple<int, double[]>>(capacity);
             frameDifference = false;
             this.interpolate = interpolate;
@@ -44,7 +44,7 @@ namespace KeyShotSwAddIn
                 double[] oldMat = frames[frames.Count - 1].Item2;
                 for (int i = 0; i < 16; i++)
                 {
-                    if (System.Math.Abs(oldMat[i] - mat[i]) > 0.0001)
+                    if (Math.Abs(oldMat[i] - mat[i]) > 0.0001)
                     {
                         frameDifference = true;
                         break;
@@ -57,15 +57,15 @@ namespace KeyShotSwAddIn
         public void output(bool cameraAnimation)
         {
             if (!frameDifference) { return; }
-            SceneApiWrapper.beginAnimation.Invoke(name, startTime, duration, interpolate);
+            SceneApiWrapper.beginAnimation(name, startTime, duration, interpolate);
             foreach (Tuple<int, double[]> f in frames)
             {
-                SceneApiWrapper.addFrame.Invoke(f.Item1, f.Item2);
+                SceneApiWrapper.addFrame(f.Item1, f.Item2);
             }
-            SceneApiWrapper.setFolder.Invoke(folder);
+            SceneApiWrapper.setFolder(folder);
             if (!cameraAnimation)
             {
-                SceneApiWrapper.endAnimation.Invoke();
+                SceneApiWrapper.endAnimation();
             }
         }
     }
