@@ -74,8 +74,7 @@ namespace KeyShotSwAddIn
             {
                 inverseStaticTransforms[compName] = xform.Inverse();
             }
-            MathTransform _inverseStaticTransform = inverseStaticTransforms[compName];
-            xform = xform.Multiply(_inverseStaticTransform);
+            xform = xform.Multiply(inverseStaticTransforms[compName]);
             return rearrangeMatrix(xform);
         }
 
@@ -194,9 +193,8 @@ namespace KeyShotSwAddIn
             matrix[14] = 0;
             matrix[15] = 0;
 
-            object swXform = matrix;
             MathUtility mathUtil = (MathUtility) swApp.GetMathUtility();
-            MathTransform swMat = (MathTransform) mathUtil.CreateTransform(swXform);
+            MathTransform swMat = (MathTransform) mathUtil.CreateTransform(matrix);
             return swMat;
         }
 

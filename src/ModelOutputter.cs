@@ -378,7 +378,6 @@ namespace KeyShotSwAddIn
             if (!body.Visible) return;
 
             string bodyName = compName;
-            string selectionId = body.GetSelectionId();
             if (string.IsNullOrEmpty(bodyName)) bodyName = "Body";
 			
             RenderMaterial bodyMat;
@@ -551,7 +550,6 @@ namespace KeyShotSwAddIn
 
             ModelDoc2 compModelDoc = comp.GetModelDoc2();
             var configuration = comp.ReferencedConfiguration;
-            Component2 cameraSupportingComponent = comp;
 
             float compMeterScale = 1.0f;
             RenderMaterial modelDocMat = null;
@@ -598,7 +596,7 @@ namespace KeyShotSwAddIn
             bool output = this.Export || !this.hadModel || hadParentSelected || updated;
 
             object info = null;
-            var bodies = (object[])cameraSupportingComponent.GetBodies3((int)swBodyType_e.swAllBodies, out info);
+            var bodies = (object[])comp.GetBodies3((int)swBodyType_e.swAllBodies, out info);
             luxFlags flags = this.GetFlags(output, bodies != null);
             if (flags != 0)
             {
@@ -633,7 +631,7 @@ namespace KeyShotSwAddIn
                                 instanceMap[compName][configuration] = new SwConfiguratedPart();
                             }
                             SwConfiguratedPart swCompBodies = instanceMap[compName][configuration];
-                            OutputBodies(cameraSupportingComponent, compName, asmMat, modelDocMat, compMeterScale, swCompBodies);
+                            OutputBodies(comp, compName, asmMat, modelDocMat, compMeterScale, swCompBodies);
                         }
                     }
                     else
@@ -660,7 +658,7 @@ namespace KeyShotSwAddIn
                                 instanceMap[compName][configuration] = new SwConfiguratedPart();
                             }
                             SwConfiguratedPart swCompBodies = instanceMap[compName][configuration];
-                            OutputBodies(cameraSupportingComponent, compName, asmMat, modelDocMat, compMeterScale, swCompBodies);
+                            OutputBodies(comp, compName, asmMat, modelDocMat, compMeterScale, swCompBodies);
                         }
                     }
                 }
@@ -668,18 +666,17 @@ namespace KeyShotSwAddIn
             this.faceMats.Clear();
             this.featMats.Clear();
             this.bodyMats.Clear();
-            OutputChildren(cameraSupportingComponent, asmMat, progress, hadParentSelected);
+            OutputChildren(comp, asmMat, progress, hadParentSelected);
 
             if (!this.outputDefinitions)
             {
-                this.AnimationCollector.outputAnimationsForComp(cameraSupportingComponent);
+                this.AnimationCollector.outputAnimationsForComp(comp);
                 SceneApiWrapper.endGroup();
             }
         }
 
 		private string GetActiveCameraName(ModelDoc2 rootModelDoc)
 		{
-			ModelDocExtension docExtension = rootModelDoc.Extension;
 			Feature feat, subFeat;
 			feat = rootModelDoc.FirstFeature();
 			var active = rootModelDoc.ActiveView.Camera;
@@ -743,7 +740,6 @@ namespace KeyShotSwAddIn
 			feat = rootModelDoc.FirstFeature();
 			var modelViewManager = rootModelDoc.ActiveView;
 			
-			var active = modelViewManager.Camera;
 			var cameraList = new Dictionary<int, Tuple<Camera, String>>();
 			
 			cameraNames = new List<String>();
@@ -758,9 +754,6 @@ namespace KeyShotSwAddIn
 					if(subFeat.GetTypeName() == "CameraFeature")
 					{
 						currentCameraName = subFeat.Name;
-						if(active != null) {
-                            active.ID.ToString();
-                        }
 						cameraNames.Add(currentCameraName);
 						var camera = docExtension.GetCameraById(cameraId++);
 						modelViewManager.SetCameraByName(currentCameraName);
@@ -904,8 +897,7 @@ namespace KeyShotSwAddIn
             makeSelectionSet(doc);
             if (doc.GetType() == (int)swDocumentTypes_e.swDocASSEMBLY)
             {
-                AssemblyDoc assmDoc = null;
-                assmDoc = (AssemblyDoc)doc;
+                AssemblyDoc assmDoc = (AssemblyDoc)doc;
                 var components = (object[])assmDoc.GetComponents(true);
                 int lightWeights = 0;
                 foreach (Component2 comp in components)
@@ -940,8 +932,6 @@ namespace KeyShotSwAddIn
             this.totalProgress = 0.0f;
             this.meterScale = this.GetMeterScale(doc);
             this.AnimationCollector.setMeterScale(this.meterScale);
-
-            Configuration swConf = (Configuration)doc.GetActiveConfiguration();
 
             SceneApiWrapper.connected = false;
             StringBuilder buffer = new StringBuilder(200);

@@ -75,7 +75,6 @@ namespace KeyShotSwAddIn
             for (int i = 0; i < numTrims; ++i)
             {
                 int order = trimOrders[i];
-                bool isPeriodic = trimPeriodicities[i];
                 int numCtrlPts = trimNumCtrlPts[i];
                 // Number of knots is the number of control points plus order
                 int knotCount = order + numCtrlPts;
@@ -193,8 +192,6 @@ namespace KeyShotSwAddIn
                     double domainMax = double.MinValue;
                     int order = trimOrders[trimIdx];
                     int dim = trimDims[trimIdx];
-                    int numCtrlPts = trimNumCtrlPts[trimIdx];
-                    bool isPeriodic = trimPeriodicities[trimIdx];
                     var trimKnot = trimKnots[trimIdx];
                     var trimCtrlPt = trimCtrlPts[trimIdx];
 

@@ -226,11 +226,6 @@ namespace SolidWorks.Interop.sldworks
             return new short[] { (short)units, 0, 0, 0, 2 };
         }
 
-        public object GetActiveConfiguration()
-        {
-            return ConfigurationManager.ActiveConfiguration;
-        }
-
         public Feature FirstFeature()
         {
             return firstFeature;
