@@ -13,7 +13,7 @@ namespace KeyShotSwAddIn
     public class AnimationCollector
     {
         private Dictionary<string, Dictionary<string, KeyShotAnimation>> animationDict;
-        private Dictionary<int, Dictionary<string, KeyShotAnimation>> cameraDict;
+        private Dictionary<int, Dictionary<string, KeyShotAnimation>> cameraAnimationDict;
         private Dictionary<string, MathTransform> inverseStaticTransforms;
         private Dictionary<int, Tuple<Camera, string>> cameraDictionary;
         private Dictionary<Camera, MathTransform> camAndInverseDict;
@@ -36,7 +36,7 @@ namespace KeyShotSwAddIn
         public AnimationCollector()
         {
             animationDict = new Dictionary<string, Dictionary<string, KeyShotAnimation>>();
-            cameraDict = new Dictionary<int, Dictionary<string, KeyShotAnimation>>();
+            cameraAnimationDict = new Dictionary<int, Dictionary<string, KeyShotAnimation>>();
             inverseStaticTransforms = new Dictionary<string, MathTransform>();
             cameraDictionary = new Dictionary<int, Tuple<Camera, string>>();
             camAndInverseDict = new Dictionary<Camera, MathTransform>();
@@ -143,12 +143,12 @@ namespace KeyShotSwAddIn
             int camId = cam.ID;
             double[] xform = getCameraTransform(cam);
             Dictionary<string, KeyShotAnimation> camDict = null;
-            if (!cameraDict.ContainsKey(camId))
+            if (!cameraAnimationDict.ContainsKey(camId))
             {
-                cameraDict[camId] = new Dictionary<string, KeyShotAnimation>();
+                cameraAnimationDict[camId] = new Dictionary<string, KeyShotAnimation>();
             }
-            camDict = cameraDict[camId];
-            if (!cameraDict[camId].ContainsKey(currentStudy.Name))
+            camDict = cameraAnimationDict[camId];
+            if (!cameraAnimationDict[camId].ContainsKey(currentStudy.Name))
             {
                 camDict[currentStudy.Name] = new KeyShotAnimation(currentStudy, fps, interpolate);
 
@@ -253,7 +253,7 @@ namespace KeyShotSwAddIn
         public void reset()
         {
             animationDict.Clear();
-            cameraDict.Clear();
+            cameraAnimationDict.Clear();
             inverseStaticTransforms.Clear();
             camAndInverseDict.Clear();
             cameraDictionary.Clear();
@@ -391,9 +391,9 @@ namespace KeyShotSwAddIn
         public void outputAnimationsForCamera(Camera cam)
         {
             int camId = cam.ID;
-            if (cameraDict.ContainsKey(camId))
+            if (cameraAnimationDict.ContainsKey(camId))
             {
-                foreach (KeyValuePair<string, KeyShotAnimation> camAnim in cameraDict[camId])
+                foreach (KeyValuePair<string, KeyShotAnimation> camAnim in cameraAnimationDict[camId])
                 {
                     camAnim.Value.output(true);
                 }

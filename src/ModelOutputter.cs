@@ -301,13 +301,13 @@ namespace KeyShotSwAddIn
                 {
                     for (int i = 0; i < tessCount; i++)
                     {
-                        int meterOffset = i * 9;
+                        int vertexOffset = i * 9;
                         int normOffset = i * 9; 
                         int uvOffset = i * 6; 
                         int tridx = i * 3; 
-                        SceneApiWrapper.addVertex(vertices[meterOffset++] * meterRatio, vertices[meterOffset++] * meterRatio, vertices[meterOffset++] * meterRatio);
-                        SceneApiWrapper.addVertex(vertices[meterOffset++] * meterRatio, vertices[meterOffset++] * meterRatio, vertices[meterOffset++] * meterRatio);
-                        SceneApiWrapper.addVertex(vertices[meterOffset++] * meterRatio, vertices[meterOffset++] * meterRatio, vertices[meterOffset++] * meterRatio);
+                        SceneApiWrapper.addVertex(vertices[vertexOffset++] * meterRatio, vertices[vertexOffset++] * meterRatio, vertices[vertexOffset++] * meterRatio);
+                        SceneApiWrapper.addVertex(vertices[vertexOffset++] * meterRatio, vertices[vertexOffset++] * meterRatio, vertices[vertexOffset++] * meterRatio);
+                        SceneApiWrapper.addVertex(vertices[vertexOffset++] * meterRatio, vertices[vertexOffset++] * meterRatio, vertices[vertexOffset++] * meterRatio);
                         
                         if (normals != null)
                         {
